@@ -132,7 +132,7 @@ namespace MustahsilOdeme
 
             try
             {
-                SqlClass.cmd.Connection = SqlClass.con;
+                SqlClass.cmd.Connection = con__;
                 SqlClass.cmd.CommandText = "USE " + veritabaniadi(database__) + " CREATE TABLE [UYE]([KOOPKODU][varchar](50) NULL,[KOOP] [varchar] (500) NULL,[LOGICALREF] [int] NULL,[KOD] [varchar] (50) NULL,[AD] [varchar] (201) NULL,[SOYAD] [varchar] (201) NULL,[IBAN] [varchar] (200) NULL,[FIRMANO] [varchar] (50) NULL)";
                 SqlClass.cmd.ExecuteNonQuery();
             }
