@@ -19,12 +19,11 @@ namespace MustahsilOdeme.Tests
 
         public SqlServerStub()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/sqlserver.py");
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var bos = new TcpListener(IPAddress.Loopback, 0);
+            bos.Start();
+            int port = ((IPEndPoint)bos.LocalEndpoint).Port;
+            bos.Stop();
+            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/sqlserver.py"), folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             process = Process.Start(new ProcessStartInfo("python3", $"\"{stub}\" {port} sa gizli \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
             process.StandardOutput.ReadLine();
             server = "127.0.0.1," + port;
@@ -82,7 +81,7 @@ namespace MustahsilOdeme.Tests
         {
             foreach (string[] tablo in tablolar.Select(t => t.Split(' ')))
                 using (var rs = new SqlCommand("USE [" + database + "] SELECT * FROM " + tablo[0], con).ExecuteReader())
-                    Assert.Subset(new HashSet<string>(Enumerable.Range(0, rs.FieldCount).Select(rs.GetName)), new HashSet<string>(tablo.Skip(1)));
+                    Assert.Empty(tablo.Skip(1).Except(Enumerable.Range(0, rs.FieldCount).Select(rs.GetName)));
         }
 
         [Fact]
