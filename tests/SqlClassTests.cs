@@ -97,6 +97,7 @@ namespace MustahsilOdeme.Tests
                 a.kaydet.PerformClick();
             };
             izle(() => new baglantiayar().ShowDialog());
+            Assert.DoesNotContain("gizli", File.ReadAllText(baglantiayar.ayardosyasi));
             SqlClass.server = SqlClass.sa = SqlClass.password = SqlClass.rstdatabase = "";
             izle(() => typeof(SqlClass).Assembly.EntryPoint.Invoke(null, null));
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MustahsilOdeme
 {
@@ -13,7 +15,8 @@ namespace MustahsilOdeme
                 string[] ayar = File.ReadAllLines(baglantiayar.ayardosyasi);
                 SqlClass.server = ayar[0];
                 SqlClass.sa = ayar[1];
-                SqlClass.password = ayar[2];
+                try { SqlClass.password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(ayar[2]), null, DataProtectionScope.CurrentUser)); }
+                catch (Exception) { }
                 SqlClass.rstdatabase = ayar[3];
             }
             SqlClass.sqlbaglan();

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 
 namespace MustahsilOdeme
@@ -34,7 +36,7 @@ namespace MustahsilOdeme
             SqlClass.sa = txtsa.Text;
             SqlClass.password = txtpassword.Text;
             SqlClass.rstdatabase = txtrstdatabase.Text;
-            File.WriteAllLines(ayardosyasi, new[] { SqlClass.server, SqlClass.sa, SqlClass.password, SqlClass.rstdatabase });
+            File.WriteAllLines(ayardosyasi, new[] { SqlClass.server, SqlClass.sa, Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(SqlClass.password), null, DataProtectionScope.CurrentUser)), SqlClass.rstdatabase });
             Close();
         }
     }
