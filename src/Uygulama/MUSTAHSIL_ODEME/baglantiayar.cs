@@ -19,7 +19,7 @@ namespace MustahsilOdeme
             string[] etiketler = { "Server", "Kullanıcı", "Şifre", "Rst Veritabanı" };
             string[] degerler = { SqlClass.server, SqlClass.sa, SqlClass.password, SqlClass.rstdatabase };
             TextBox[] kutular = { txtserver, txtsa, txtpassword, txtrstdatabase };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < kutular.Length; i++)
             {
                 Controls.Add(new Label { Text = etiketler[i], Left = 10, Top = 13 + i * 30, Width = 110 });
                 kutular[i].SetBounds(120, 10 + i * 30, 150, 20);
